@@ -51,7 +51,7 @@ namespace EvveVel.Notification.HubStandIn
             {
                 var id = Guid.NewGuid().ToString();
                 clients[id] = new Client();
-                return Results.Json(new { ProtocolVersion = "1.5", ConnectionId = id, ConnectionToken = id, DisconnectTimeout = 2, KeepAliveTimeout = 1, TryWebSockets = false, TransportConnectTimeout = 5 });
+                return Results.Json(new { ProtocolVersion = "1.5", ConnectionId = id, ConnectionToken = id, DisconnectTimeout = 5, KeepAliveTimeout = 1, TryWebSockets = false, TransportConnectTimeout = 5 });
             }
             var token = http.Request.Query["connectionToken"].ToString();
             // Only long polling is served: a GET connect (server-sent events) gets 404, so the client moves on.
