@@ -17,10 +17,9 @@ namespace EvveVel.Notification.SignalRClient
         private readonly ApplicationLog Log;
         private IHubConnectionWrapper connection;
         /// <summary>
-        /// Static, so every instance shares the last proxy created; a second manager replaces the
-        /// proxy the first one sends through.
+        /// Each manager sends through the proxy of its own connection.
         /// </summary>
-        private static IHubProxyWrapper proxy;
+        private IHubProxyWrapper proxy;
         private string appId = string.Empty;
 
         #endregion private members
@@ -61,8 +60,9 @@ namespace EvveVel.Notification.SignalRClient
 
         public void StopConnection()
         {
-            // Closed still fires after this, so ReconnectServer starts the link again once the
-            // delay passes.
+            // Closed still fires during Stop, so ReconnectServer is unhooked first: a stopped link
+            // stays stopped.
+            connection.Closed -= ReconnectServer;
             connection.Stop();
         }
 

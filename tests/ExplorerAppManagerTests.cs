@@ -62,5 +62,61 @@ namespace EvveVel.Notification.SignalRClient.Tests
             Connect(output, "");
             await WaitFor(output, "There is problem in joining group for appid-");
         }
+
+        [Fact]
+        public async Task SendsReachTheOtherApp()
+        {
+            var outputA = new StringWriter();
+            var outputB = new StringWriter();
+            var a = Connect(outputA, "appA");
+            var b = Connect(outputB, "appB");
+            await WaitFor(outputA, "made sucessfully for AppId-appA");
+            await WaitFor(outputB, "made sucessfully for AppId-appB");
+            var file = new TaskCompletionSource<string>();
+            var message = new TaskCompletionSource<string>();
+            var upload = new TaskCompletionSource<string>();
+            a.Proxy.Register<string>("SendFileInfo", f => file.TrySetResult(f));
+            a.Proxy.Register<string, string>("GetConnectionMessage", (sender, text) => message.TrySetResult(sender + " " + text));
+            a.Proxy.Register<string, string>("SendUploadStatus", (percentage, name) => upload.TrySetResult(percentage + " " + name));
+
+            b.SendSelectedFile("appA", "report.pdf");
+            Assert.Equal("report.pdf", await file.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            await WaitFor(outputB, "Signal Connation send data sucessfully for CallerId-appA");
+
+            b.CheckConnection("appB", "appA", "ping");
+            Assert.Equal("appB ping", await message.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            await WaitFor(outputB, "Signal Connation send message sucessfully for CallerId-appA");
+
+            b.SendUploadStatus("appA", "40", "a.txt");
+            Assert.Equal("40 a.txt", await upload.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public async Task StoppedLinkStaysStopped()
+        {
+            var output = new StringWriter();
+            var manager = Connect(output, "app1");
+            await WaitFor(output, "made sucessfully");
+            manager.StopConnection();
+            await Task.Delay(delay * 5);
+            Assert.Equal(0, Count(output, "Reconnect to server"));
+            Assert.Equal(1, Count(output, "made sucessfully"));
+        }
+
+        [Fact]
+        public async Task LostLinkComesBack()
+        {
+            var output = new StringWriter();
+            var manager = Connect(output, "app1");
+            await WaitFor(output, "made sucessfully for AppId-app1");
+            await hub.StopAsync();
+            await WaitFor(output, "signalR connection error");
+            manager.SendSelectedFile("app1", "report.pdf");
+            await WaitFor(output, "There is problem in sending data data for CallerId-app1");
+            hub = EvveVelHubServer.Create(new[] { "--urls", url });
+            await hub.StartAsync();
+            await WaitFor(output, "Reconnect to server");
+            await WaitFor(output, "made sucessfully for AppId-app1", 2);
+        }
     }
 }
