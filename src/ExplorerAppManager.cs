@@ -21,6 +21,10 @@ namespace EvveVel.Notification.SignalRClient
         /// </summary>
         private IHubProxyWrapper proxy;
         private string appId = string.Empty;
+        /// <summary>
+        /// Set by StopConnection, so a restart still waiting out its delay leaves the link closed.
+        /// </summary>
+        private bool stopped;
 
         #endregion private members
 
@@ -54,15 +58,17 @@ namespace EvveVel.Notification.SignalRClient
             connection.Error += Connection_Error;
             connection.Closed += ReconnectServer;
             appId = clientAppId;
+            stopped = false;
             // Returns at once; the join and its log entry happen later on a continuation.
             StartConnection();
         }
 
         public void StopConnection()
         {
-            // Closed still fires during Stop, so ReconnectServer is unhooked first: a stopped link
-            // stays stopped.
+            // Closed still fires during Stop, so ReconnectServer is unhooked first, and a restart
+            // already waiting is called off: a stopped link stays stopped.
             connection.Closed -= ReconnectServer;
+            stopped = true;
             connection.Stop();
         }
 
@@ -80,7 +86,10 @@ namespace EvveVel.Notification.SignalRClient
             {
                 Log.Info("Reconnect to server");
                 await Task.Delay(reconnectionDelay);
-                StartConnection();
+                if (!stopped)
+                {
+                    StartConnection();
+                }
             }
             catch (Exception ex)
             {
@@ -95,8 +104,8 @@ namespace EvveVel.Notification.SignalRClient
 
         private void StartConnection()
         {
-            // A faulted start is neither logged nor retried here; only a later Closed event leads
-            // to another attempt.
+            // A faulted start is logged here; the Closed event that follows it leads to another
+            // attempt.
             connection.Start().ContinueWith(open =>
                 {
                     if (!open.IsFaulted)
@@ -114,6 +123,10 @@ namespace EvveVel.Notification.SignalRClient
                                 Log.Error("There is problem in joining group for appid-" + appId);
                             }
                         });
+                    }
+                    else
+                    {
+                        Connection_Error(open.Exception.InnerException);
                     }
                 });
         }

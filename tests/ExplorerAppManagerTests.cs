@@ -56,6 +56,20 @@ namespace EvveVel.Notification.SignalRClient.Tests
         }
 
         [Fact]
+        public async Task HubDownAtStartIsLoggedAndRetried()
+        {
+            await hub.StopAsync();
+            var output = new StringWriter();
+            var manager = Connect(output, "app1");
+            await WaitFor(output, "signalR connection error");
+            manager.SendSelectedFile("app1", "report.pdf");
+            await WaitFor(output, "There is problem in sending data data for CallerId-app1");
+            hub = EvveVelHubServer.Create(new[] { "--urls", url });
+            await hub.StartAsync();
+            await WaitFor(output, "made sucessfully for AppId-app1");
+        }
+
+        [Fact]
         public async Task JoinWithoutAppIdIsRefused()
         {
             var output = new StringWriter();
@@ -101,6 +115,18 @@ namespace EvveVel.Notification.SignalRClient.Tests
             await Task.Delay(delay * 5);
             Assert.Equal(0, Count(output, "Reconnect to server"));
             Assert.Equal(1, Count(output, "made sucessfully"));
+
+            // Stopped while it waits out the delay before a restart, here after a start that found no hub.
+            await hub.StopAsync();
+            var waiting = new StringWriter();
+            var waitingManager = new ExplorerAppManager(new ApplicationLog(waiting), TimeSpan.FromSeconds(2));
+            waitingManager.CreateAppConnection(url, "app2");
+            await WaitFor(waiting, "Reconnect to server");
+            waitingManager.StopConnection();
+            hub = EvveVelHubServer.Create(new[] { "--urls", url });
+            await hub.StartAsync();
+            await Task.Delay(TimeSpan.FromSeconds(3));
+            Assert.Equal(0, Count(waiting, "made sucessfully"));
         }
 
         [Fact]

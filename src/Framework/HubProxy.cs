@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace EvveVel.Notification.SignalRClient.Framework
 {
     /// <summary>
-    /// Passes calls straight through to the SignalR IHubProxy it wraps.
+    /// Passes calls through to the SignalR IHubProxy it wraps.
     /// </summary>
     public class HubProxy : IHubProxyWrapper
     {
@@ -19,7 +19,16 @@ namespace EvveVel.Notification.SignalRClient.Framework
         public Task<T> Invoke<T>(string method, params object[] args)
         {
             // args are passed on as one array, so each element becomes a separate hub argument.
-            return proxy.Invoke<T>(method, args);
+            try
+            {
+                return proxy.Invoke<T>(method, args);
+            }
+            catch (InvalidOperationException ex)
+            {
+                // A link that is not connected throws at once; it is handed on as a failed call, so
+                // callers see it as they see any other.
+                return Task.FromException<T>(ex);
+            }
         }
 
         /// <summary>
