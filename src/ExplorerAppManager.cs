@@ -97,9 +97,9 @@ namespace EvveVel.Notification.SignalRClient
             }
         }
 
-        private void Connection_Error(Exception obj)
+        private void Connection_Error(Exception ex)
         {
-            Log.Error("signalR connection error", obj);
+            Log.Error("signalR connection error", ex);
         }
 
         private void StartConnection()
@@ -136,9 +136,9 @@ namespace EvveVel.Notification.SignalRClient
         /// </summary>
         public void SendSelectedFile(string commandReceiverId, object message)
         {
-            proxy.Invoke<string>("SendFileInfo", message).ContinueWith(joinGroup =>
+            proxy.Invoke<string>("SendFileInfo", message).ContinueWith(send =>
             {
-                if (!joinGroup.IsFaulted)
+                if (!send.IsFaulted)
                 {
                     Log.Info("Signal Connation send data sucessfully for CallerId-" + commandReceiverId);
                 }
@@ -151,9 +151,9 @@ namespace EvveVel.Notification.SignalRClient
 
         public void CheckConnection(string senderId, string commandReceiverId, string message)
         {
-            proxy.Invoke<string>("GetConnectionMessage", senderId, commandReceiverId, message).ContinueWith(joinGroup =>
+            proxy.Invoke<string>("GetConnectionMessage", senderId, commandReceiverId, message).ContinueWith(send =>
             {
-                if (!joinGroup.IsFaulted)
+                if (!send.IsFaulted)
                 {
                     Log.Info("Signal Connation send message sucessfully for CallerId-" + commandReceiverId);
                 }
@@ -167,9 +167,9 @@ namespace EvveVel.Notification.SignalRClient
         public void SendUploadStatus(string commandReceiverId, string uploadPercentage, string fileName)
         {
             // Arguments go in the order the hub method expects: percentage first, then file name.
-            proxy.Invoke<string>("SendUploadStatus", uploadPercentage, fileName ).ContinueWith(joinGroup =>
+            proxy.Invoke<string>("SendUploadStatus", uploadPercentage, fileName).ContinueWith(send =>
             {
-                if (!joinGroup.IsFaulted)
+                if (!send.IsFaulted)
                 {
                     Log.Info("Signal Connation send data sucessfully for CallerId-" + commandReceiverId);
                 }
